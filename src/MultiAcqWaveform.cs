@@ -151,7 +151,7 @@ namespace RalroTra {
 					if (skipFirstPoint) {
 						skipFirstPoint = false;
 					} else {
-						if (nIndex > ActualSize) {
+						if (nIndex >= ActualSize) {
 							break;
 						}
 						double period = dPrevious - current + nominalPeriod;

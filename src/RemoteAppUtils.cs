@@ -134,6 +134,9 @@ namespace RalroTra {
 		private static EventHandler<RemoteAteEventArgs> sAppClosingEventHandlers = null;
 
 		public static void AssertLocal() {
+			if (IsRemote) {
+				throw new InvalidOperationException("This action is not allowed while the application is under remote control.");
+			}
 		}
 
 		/// <summary>

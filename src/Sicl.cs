@@ -127,11 +127,23 @@ namespace RalroTra{
       return history.ToString();
     }
 
+    // Takes the scope-access mutex, waiting while another connection holds it; a connection
+    // takes it once, however often it is asked.
     private void mGetMutex() {
+      if( mHoldsMutex ) return;
+      if( mMutex == null ) mMutex = new System.Threading.Mutex(false, mMutexName);
+      mMutex.WaitOne();
+      mHoldsMutex = true;
     }
 
     private void mReleaseMutex() {
+      if( !mHoldsMutex ) return;
+      mHoldsMutex = false;
+      mMutex.ReleaseMutex();
     }
+
+    private System.Threading.Mutex mMutex;
+    private bool mHoldsMutex = false;
 
     public static bool sReportErrors = true;  // SuspendErrors() and ResumeErrors() are preferred interface.
   

@@ -111,7 +111,7 @@ namespace RalroTra {
           }
 
           // next, the regular SCPI errors
-          count = this.ClearErrors(mDevice.FullErrorQuery); // empty SCPI error queue
+          count += this.ClearErrors(mDevice.FullErrorQuery); // empty SCPI error queue
         } catch( Sicl.SiclIOTimeoutException ) {
           DeviceClear();
 
@@ -338,13 +338,14 @@ namespace RalroTra {
         ClearQueryErrors();
 
         try {
+          mTCPClient = new System.Net.Sockets.TcpClient();
           mSetTimeout();
           mTCPClient.Connect(mDevice.Address, mDevice.Port);
           mInst = -1;
           mTCPStream = mTCPClient.GetStream();
           ClearErrorQueue(); // I am not sure we ever really need to do this. Cannot harm either, though.
           mConnected = true;
-        } catch( System.IO.IOException ){
+        } catch( System.Exception ex ) when( ex is System.IO.IOException || ex is SocketException ){
           mReleaseMutex();
           throw new Sicl.SiclIOException("Could not connect to device at " + mDevice.Address + ".\nPlease verify that the device is present.");
         }
