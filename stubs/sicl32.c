@@ -5,6 +5,7 @@
  * iread stops at '\n' or the count and returns the timeout error 15 when nothing comes in time;
  * iclear drops pending input.
  */
+#include <errno.h>
 #include <netdb.h>
 #include <poll.h>
 #include <stdint.h>
@@ -86,7 +87,7 @@ int iwrite(short inst, const char *buffer, int length, short endi, int *actual) 
 }
 
 short iread(short inst, char *buffer, int size, short *reason, int *actual) {
-  int count = 0, received;
+  int count = 0, received, ready;
   struct pollfd waiting;
   if( reason ) *reason = 0;
   if( actual ) *actual = 0;
@@ -95,8 +96,13 @@ short iread(short inst, char *buffer, int size, short *reason, int *actual) {
     if( sPendingStart[inst] == sPendingEnd[inst] ) {
       waiting.fd = sSocket[inst];
       waiting.events = POLLIN;
-      if( poll(&waiting, 1, sTimeout[inst] > 0 ? (int)sTimeout[inst] : -1) <= 0 ) return (short)mError(I_ERR_TIMEOUT);
-      received = recv(sSocket[inst], sPending[inst], sizeof(sPending[inst]), 0);
+      do {
+        ready = poll(&waiting, 1, sTimeout[inst] > 0 ? (int)sTimeout[inst] : -1);
+      } while( ready < 0 && errno == EINTR );
+      if( ready <= 0 ) return (short)mError(I_ERR_TIMEOUT);
+      do {
+        received = recv(sSocket[inst], sPending[inst], sizeof(sPending[inst]), 0);
+      } while( received < 0 && errno == EINTR );
       if( received <= 0 ) return (short)mError(I_ERR_IO);
       sPendingStart[inst] = 0;
       sPendingEnd[inst] = received;
