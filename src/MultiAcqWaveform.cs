@@ -178,8 +178,8 @@ namespace RalroTra {
 			// count, belong to this acquisition.
 			int nZeroCrossingIndex = 0;
 			
-			if (m_CurrentAcquisition[0] == 0) {
-				m_ZeroCrossingsCurrentAcq.Insert(nZeroCrossingIndex++, 0);
+			if (m_CurrentAcquisition[m_nFirstValidIndexCurrentAcq] == 0) {
+				m_ZeroCrossingsCurrentAcq.Insert(nZeroCrossingIndex++, m_nFirstValidIndexCurrentAcq);
 			}
 
 			for (int i = m_nFirstValidIndexCurrentAcq + 1; i <= m_nLastValidIndexCurrentAcq; i++) {
