@@ -18,7 +18,7 @@ namespace RalroTra
 		private readonly PictureBox mIcon = new PictureBox();
 		private readonly Label mMessage = new Label();
 		private readonly LinkLabel mUrl = new LinkLabel();
-		private readonly FlowLayoutPanel mButtons = new FlowLayoutPanel();
+		private readonly Panel mButtons = new Panel();
 
 		public UserMsgDlg()
 		{
@@ -27,17 +27,10 @@ namespace RalroTra
 			MinimizeBox = false;
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.CenterScreen;
-			AutoSize = true;
-			AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
 			mIcon.SetBounds(12, 12, 32, 32);
-			mMessage.Location = new Point(56, 12);
-			mMessage.AutoSize = true;
-			mMessage.MaximumSize = new Size(420, 0);
 			mUrl.AutoSize = true;
 			mUrl.LinkClicked += delegate { Process.Start(mArgs.Url); };
-			mButtons.FlowDirection = FlowDirection.RightToLeft;
-			mButtons.AutoSize = true;
 			Controls.AddRange(new Control[] { mIcon, mMessage, mUrl, mButtons });
 		}
 
@@ -59,11 +52,12 @@ namespace RalroTra
 				mButtons.Controls.Clear();
 				DialogResult[] results = mToResults(value.Buttons);
 				int defaultIndex = (int)value.DefaultButton / (int)MessageBoxDefaultButton.Button2;
-				for (int i = results.Length - 1; i >= 0; i--)
+				for (int i = 0; i < results.Length; i++)
 				{
 					Button button = new Button();
 					button.Text = results[i].ToString();
 					button.DialogResult = results[i];
+					button.SetBounds(81 * i, 0, 75, 25);
 					mButtons.Controls.Add(button);
 					if (i == Math.Min(defaultIndex, results.Length - 1))
 					{
@@ -77,13 +71,17 @@ namespace RalroTra
 
 		private void mLayout()
 		{
-			int bottom = Math.Max(mIcon.Bottom, mMessage.Top + mMessage.PreferredSize.Height) + 12;
-			mUrl.Location = new Point(mMessage.Left, bottom);
-			if (mUrl.Visible)
+			Size text = TextRenderer.MeasureText(mMessage.Text, mMessage.Font, new Size(400, 0), TextFormatFlags.WordBreak);
+			mMessage.SetBounds(56, 12, 400, text.Height + 4);
+			int bottom = Math.Max(mIcon.Bottom, mMessage.Bottom) + 12;
+			mUrl.Location = new Point(56, bottom);
+			if (!string.IsNullOrEmpty(mUrl.Text))
 			{
-				bottom = mUrl.Top + mUrl.PreferredSize.Height + 12;
+				bottom = mUrl.Top + mUrl.PreferredHeight + 12;
 			}
-			mButtons.Location = new Point(12, bottom);
+			int width = 81 * mButtons.Controls.Count - 6;
+			mButtons.SetBounds(468 - width, bottom, width, 25);
+			ClientSize = new Size(480, bottom + 37);
 		}
 
 		protected override void OnLoad(EventArgs e)

@@ -87,6 +87,9 @@ namespace RalroTra.Tests
 			UserMsg.ShowInformationDialogs = false;
 			UserMsg.Tell("Not shown", UserMsg.EMsgType.Info);
 			UserMsg.Tell("Event not logged", UserMsg.EMsgType.Event);
+			InternalSettingsMgr.I.TraceTestStepFlow = 1;
+			UserMsg.Tell("Event traced", UserMsg.EMsgType.Event);
+			InternalSettingsMgr.I.TraceTestStepFlow = 0;
 			UserMsg.LogEvents = true;
 			UserMsg.Tell("Event logged", UserMsg.EMsgType.Event);
 
@@ -94,6 +97,7 @@ namespace RalroTra.Tests
 			Assert.Contains("TLCL Warning Voltage high", log);
 			Assert.Contains("TDSB Information Not shown", log);
 			Assert.DoesNotContain("Event not logged", log);
+			Assert.Contains("TLCL Event Event traced", log);
 			Assert.Contains("TLCL Event Event logged", log);
 		}
 
@@ -104,9 +108,14 @@ namespace RalroTra.Tests
 			{
 				Assert.Equal("App: Overwrite", form.Text);
 				Assert.Equal("No", ((Button)form.AcceptButton).Text);
+			}), DialogAnswerer.Click("Retry", form =>
+			{
+				Assert.NotNull(DialogAnswerer.Find<LinkLabel>(form, l => l.Text == Path.Combine(mDir, "Help", "Tests/Probe.htm")));
 			})))
 			{
 				Assert.Equal(DialogResult.No, UserMsg.Ask("Overwrite the file?", "Overwrite", MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button2));
+				MessageEventArgs args = new MessageEventArgs { Message = "Probe missing", Buttons = MessageBoxButtons.RetryCancel, Url = "C:\\Old\\Help\\Tests\\Probe.htm" };
+				Assert.Equal(DialogResult.Retry, UserMsg.Ask(args));
 			}
 			Assert.Contains("ALCL 'Overwrite the file?' Response=No(YesNo)", mLog());
 		}
@@ -152,6 +161,12 @@ namespace RalroTra.Tests
 			Assert.Throws<UserMessageResponseErrorException>(() => UserMsg.ReceiveRemoteResponse(wrong));
 			// a client whose answer is wrong fails in its callback
 			Assert.Throws<ClientCallbackErrorException>(() => UserMsg.Ask("Continue?", "", MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button1));
+
+			mRemoteClient(DialogResult.Yes, null);
+			MessageEventArgs args = new MessageEventArgs { Message = "Continue?", Buttons = MessageBoxButtons.YesNo, Url = "Tests/Probe.htm" };
+			Assert.Equal(DialogResult.Yes, UserMsg.Ask(args));
+			Assert.Equal(new Uri(Path.Combine(mDir, "Help", "Tests/Probe.htm")).AbsoluteUri, args.Url);
+			Assert.Contains("ARMT 'Continue?' Response=Yes(YesNo)", mLog());
 		}
 
 		[Fact]
