@@ -198,8 +198,9 @@ namespace RalroTra.Tests {
       Sicl.SiclIOException thrown = Assert.Throws<Sicl.SiclIOException>(() => scope.Connect());
       Assert.Contains("Could not connect to device at " + address, thrown.Message);
       // the failed connect gave the scope mutex back
-      Sicl good = mConnect(kind);
-      good.Disconnect();
+      Thread other = new Thread(() => mConnect(kind).Disconnect()) { IsBackground = true };
+      other.Start();
+      Assert.True(other.Join(5000));
     }
 
     [Fact]
@@ -211,7 +212,7 @@ namespace RalroTra.Tests {
         Sicl second = mConnect(SiclDevice.ConnectionType.SCPI_SOCKET);
         secondConnected = true;
         second.Disconnect();
-      });
+      }) { IsBackground = true };
       other.Start();
       Thread.Sleep(500);
       Assert.False(secondConnected);
