@@ -981,6 +981,8 @@ namespace RalroTra
             if ((CurrentMessage!=null)&&
                 (CurrentMessage.DlgStatus==UserMsgDlg.EDlgStatus.active))
             {
+                CurrentMessage.DlgStatus=UserMsgDlg.EDlgStatus.redirected;
+
                 if (CurrentMessage.InvokeRequired)
                 {
                     MethodInvoker mi = delegate
@@ -993,8 +995,6 @@ namespace RalroTra
                 {
                     CurrentMessage.Close();
                 }
-
-                CurrentMessage.DlgStatus=UserMsgDlg.EDlgStatus.redirected;
             }
         }
 

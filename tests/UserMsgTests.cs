@@ -211,12 +211,18 @@ namespace RalroTra.Tests
 				mToClient.Add(args);
 				args.Response = DialogResult.OK;
 			};
-			using (new DialogAnswerer(form => UserMsg.RemoteClose()))
+			// a remote server calls RemoteClose from its own thread
+			Action<Form> close = form => new Thread(UserMsg.RemoteClose).Start();
+			using (new DialogAnswerer(close, close, close, close, close, close, close, close, close, close))
 			{
-				UserMsg.Tell("Connect the probe", UserMsg.EMsgType.Info);
+				for (int i = 0; i < 10; i++)
+				{
+					UserMsg.Tell("Connect the probe", UserMsg.EMsgType.Info);
+					Assert.Equal(UserMsgDlg.EDlgStatus.redirected, UserMsg.CurrentMessage.DlgStatus);
+				}
 			}
-			Assert.Equal(UserMsgDlg.EDlgStatus.redirected, UserMsg.CurrentMessage.DlgStatus);
-			Assert.Equal("Connect the probe", Assert.Single(mToClient).Message);
+			Assert.Equal(10, mToClient.Count);
+			Assert.Equal("Connect the probe", mToClient[9].Message);
 			Assert.False(RemoteAppUtils.IsRemote);
 		}
 
