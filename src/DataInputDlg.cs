@@ -11,6 +11,8 @@ namespace RalroTra
 	{
 		private readonly Label mInstructions = new Label();
 		private readonly TextBox mData = new TextBox();
+		private readonly Button mOk = new Button();
+		private readonly Button mCancel = new Button();
 
 		public DataInputDlg()
 		{
@@ -18,21 +20,25 @@ namespace RalroTra
 			MaximizeBox = false;
 			MinimizeBox = false;
 			ShowInTaskbar = false;
-			ClientSize = new Size(360, 130);
 
-			mInstructions.SetBounds(12, 12, 336, 40);
-			mData.SetBounds(12, 58, 336, 20);
-			Button ok = new Button();
-			ok.Text = "OK";
-			ok.DialogResult = DialogResult.OK;
-			ok.SetBounds(192, 92, 75, 25);
-			Button cancel = new Button();
-			cancel.Text = "Cancel";
-			cancel.DialogResult = DialogResult.Cancel;
-			cancel.SetBounds(273, 92, 75, 25);
-			Controls.AddRange(new Control[] { mInstructions, mData, ok, cancel });
-			AcceptButton = ok;
-			CancelButton = cancel;
+			mOk.Text = "OK";
+			mOk.DialogResult = DialogResult.OK;
+			mCancel.Text = "Cancel";
+			mCancel.DialogResult = DialogResult.Cancel;
+			Controls.AddRange(new Control[] { mInstructions, mData, mOk, mCancel });
+			AcceptButton = mOk;
+			CancelButton = mCancel;
+			mLayout();
+		}
+
+		private void mLayout()
+		{
+			Size text = TextRenderer.MeasureText(mInstructions.Text, mInstructions.Font, new Size(336, 0), TextFormatFlags.WordBreak);
+			mInstructions.SetBounds(12, 12, 336, text.Height + 4);
+			mData.SetBounds(12, mInstructions.Bottom + 6, 336, 20);
+			mOk.SetBounds(192, mData.Bottom + 14, 75, 25);
+			mCancel.SetBounds(273, mData.Bottom + 14, 75, 25);
+			ClientSize = new Size(360, mOk.Bottom + 13);
 		}
 
 		public string Caption
@@ -44,7 +50,11 @@ namespace RalroTra
 		public string Instructions
 		{
 			get { return mInstructions.Text; }
-			set { mInstructions.Text = value; }
+			set
+			{
+				mInstructions.Text = value;
+				mLayout();
+			}
 		}
 
 		public string Data

@@ -29,7 +29,6 @@ namespace RalroTra
 			StartPosition = FormStartPosition.CenterScreen;
 
 			mIcon.SetBounds(12, 12, 32, 32);
-			mUrl.AutoSize = true;
 			mUrl.LinkClicked += delegate { Process.Start(mArgs.Url); };
 			Controls.AddRange(new Control[] { mIcon, mMessage, mUrl, mButtons });
 		}
@@ -74,10 +73,11 @@ namespace RalroTra
 			Size text = TextRenderer.MeasureText(mMessage.Text, mMessage.Font, new Size(400, 0), TextFormatFlags.WordBreak);
 			mMessage.SetBounds(56, 12, 400, text.Height + 4);
 			int bottom = Math.Max(mIcon.Bottom, mMessage.Bottom) + 12;
-			mUrl.Location = new Point(56, bottom);
+			Size url = TextRenderer.MeasureText(mUrl.Text, mUrl.Font, new Size(400, 0), TextFormatFlags.WordBreak);
+			mUrl.SetBounds(56, bottom, 400, url.Height + 4);
 			if (!string.IsNullOrEmpty(mUrl.Text))
 			{
-				bottom = mUrl.Top + mUrl.PreferredHeight + 12;
+				bottom = mUrl.Bottom + 12;
 			}
 			int width = 81 * mButtons.Controls.Count - 6;
 			mButtons.SetBounds(468 - width, bottom, width, 25);

@@ -75,11 +75,23 @@ namespace RalroTra.Tests {
       };
     }
 
-    public static Action<Form> Enter(string text) {
+    public static Action<Form> Enter(string text, Action<Form> check = null) {
       return form => {
+        if( check != null ) check(form);
         Find<TextBox>(form, t => true).Text = text;
         Find<Button>(form, b => b.Text == "OK").PerformClick();
       };
+    }
+
+    /// <summary>Asserts that the form shows all of the label's text: it lies within the form, is
+    /// high enough for its wrapped text, and no other control covers it.</summary>
+    public static void ShowsAll(Form form, Label label) {
+      System.Drawing.Size text = TextRenderer.MeasureText(label.Text, label.Font, new System.Drawing.Size(label.Width, 0), TextFormatFlags.WordBreak);
+      Assert.True(label.Right <= form.ClientSize.Width && label.Bottom <= form.ClientSize.Height && label.Height >= text.Height,
+        label.Bounds + " in " + form.ClientSize + " for text of " + text);
+      foreach( Control control in form.Controls ) {
+        Assert.False(control != label && control.Bounds.IntersectsWith(label.Bounds), control + " covers " + label.Text);
+      }
     }
 
     public static T Find<T>(Control parent, Func<T, bool> match) where T : Control {

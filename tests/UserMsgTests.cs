@@ -37,6 +37,9 @@ namespace RalroTra.Tests
 			InternalSettingsMgr.I.NoScope = false;
 		}
 
+		private static readonly string sLongInstructions = "Enter the serial number of the probe that is connected to channel one. " +
+			"It is printed on the label on the side of the probe body, after the letters SN, and it has ten characters in all.";
+
 		private string mLog()
 		{
 			return File.ReadAllText(Path.Combine(mDir, "message_1.log"));
@@ -110,11 +113,12 @@ namespace RalroTra.Tests
 				Assert.Equal("No", ((Button)form.AcceptButton).Text);
 			}), DialogAnswerer.Click("Retry", form =>
 			{
-				Assert.NotNull(DialogAnswerer.Find<LinkLabel>(form, l => l.Text == Path.Combine(mDir, "Help", "Tests/Probe.htm")));
+				DialogAnswerer.ShowsAll(form, DialogAnswerer.Find<LinkLabel>(form, l => l.Text == Path.Combine(mDir, "Help", "Tests/Probes/Differential/Calibration/ConnectTheProbeToChannelOne.htm")));
 			})))
 			{
 				Assert.Equal(DialogResult.No, UserMsg.Ask("Overwrite the file?", "Overwrite", MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button2));
-				MessageEventArgs args = new MessageEventArgs { Message = "Probe missing", Buttons = MessageBoxButtons.RetryCancel, Url = "C:\\Old\\Help\\Tests\\Probe.htm" };
+				MessageEventArgs args = new MessageEventArgs { Message = "Probe missing", Buttons = MessageBoxButtons.RetryCancel,
+					Url = "C:\\Old\\Help\\Tests\\Probes\\Differential\\Calibration\\ConnectTheProbeToChannelOne.htm" };
 				Assert.Equal(DialogResult.Retry, UserMsg.Ask(args));
 			}
 			Assert.Contains("ALCL 'Overwrite the file?' Response=No(YesNo)", mLog());
@@ -124,12 +128,13 @@ namespace RalroTra.Tests
 		public void AskForNumbersRetriesUntilANumberAndCancelStops()
 		{
 			using (DialogAnswerer answerer = new DialogAnswerer(DialogAnswerer.Enter("abc"), DialogAnswerer.Click("OK"),
-				DialogAnswerer.Enter("2.5"), DialogAnswerer.Enter("12"), DialogAnswerer.Enter("text"),
+				DialogAnswerer.Enter("2.5"), DialogAnswerer.Enter("12"), DialogAnswerer.Enter("text", form =>
+				DialogAnswerer.ShowsAll(form, DialogAnswerer.Find<Label>(form, l => l.Text == sLongInstructions))),
 				DialogAnswerer.Click("Cancel")))
 			{
 				Assert.Equal(2.5, UserMsg.AskForDouble("Enter the gain", "Gain"));
 				Assert.Equal(12, UserMsg.AskForLong("Enter the count", "Count"));
-				Assert.Equal("text", UserMsg.AskForString("Enter a name", "Name"));
+				Assert.Equal("text", UserMsg.AskForString(sLongInstructions, "Name"));
 				Assert.Throws<TestCancelledException>(() => UserMsg.AskForString("Enter a name", "Name"));
 				Assert.Equal(0, answerer.Left);
 			}
