@@ -33,8 +33,7 @@ namespace RalroTra
 
 		private void mLayout()
 		{
-			Size text = TextRenderer.MeasureText(mInstructions.Text, mInstructions.Font, new Size(336, 0), TextFormatFlags.WordBreak);
-			mInstructions.SetBounds(12, 12, 336, text.Height + 4);
+			UserMsgDlg.SizeToText(mInstructions, 12, 12, 336);
 			mData.SetBounds(12, mInstructions.Bottom + 6, 336, 20);
 			mOk.SetBounds(192, mData.Bottom + 14, 75, 25);
 			mCancel.SetBounds(273, mData.Bottom + 14, 75, 25);

@@ -70,11 +70,9 @@ namespace RalroTra
 
 		private void mLayout()
 		{
-			Size text = TextRenderer.MeasureText(mMessage.Text, mMessage.Font, new Size(400, 0), TextFormatFlags.WordBreak);
-			mMessage.SetBounds(56, 12, 400, text.Height + 4);
+			SizeToText(mMessage, 56, 12, 400);
 			int bottom = Math.Max(mIcon.Bottom, mMessage.Bottom) + 12;
-			Size url = TextRenderer.MeasureText(mUrl.Text, mUrl.Font, new Size(400, 0), TextFormatFlags.WordBreak);
-			mUrl.SetBounds(56, bottom, 400, url.Height + 4);
+			SizeToText(mUrl, 56, bottom, 400);
 			if (!string.IsNullOrEmpty(mUrl.Text))
 			{
 				bottom = mUrl.Bottom + 12;
@@ -82,6 +80,13 @@ namespace RalroTra
 			int width = 81 * mButtons.Controls.Count - 6;
 			mButtons.SetBounds(468 - width, bottom, width, 25);
 			ClientSize = new Size(480, bottom + 37);
+		}
+
+		/// <summary>Places the label at left, top, as wide as width and as high as its text wrapped to that width.</summary>
+		internal static void SizeToText(Label label, int left, int top, int width)
+		{
+			Size text = TextRenderer.MeasureText(label.Text, label.Font, new Size(width, 0), TextFormatFlags.WordBreak);
+			label.SetBounds(left, top, width, text.Height + 4);
 		}
 
 		protected override void OnLoad(EventArgs e)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Agilent.Infiniium.AppFW.Basics;
@@ -218,7 +219,7 @@ namespace RalroTra.Tests
 			};
 			// a remote server calls RemoteClose from its own thread
 			Action<Form> close = form => new Thread(UserMsg.RemoteClose).Start();
-			using (new DialogAnswerer(close, close, close, close, close, close, close, close, close, close))
+			using (new DialogAnswerer(Enumerable.Repeat(close, 10).ToArray()))
 			{
 				for (int i = 0; i < 10; i++)
 				{
