@@ -148,12 +148,12 @@ namespace RalroTra {
 				double dPrevious = 0;
 				foreach(double d in m_ResultWaveform) {
 					double current = (double)d;
+					if (nIndex >= ActualSize) {
+						break;
+					}
 					if (skipFirstPoint) {
 						skipFirstPoint = false;
 					} else {
-						if (nIndex >= ActualSize) {
-							break;
-						}
 						double period = dPrevious - current + nominalPeriod;
 
 						stmTXTPeriod.WriteLine(period);
@@ -173,10 +173,10 @@ namespace RalroTra {
 		//--------------------------------------------------------------------
 		private int LocateZeroCrossings() {
 			// A crossing is recorded at the first sample of a new sign or at any exact zero; for
-			// samples 3, 1, -2, -4, 0, 5 the crossings are at indexes 2 and 4. Entries are
-			// inserted from index 0, so only the first entries of the list, up to the returned
-			// count, belong to this acquisition.
+			// samples 3, 1, -2, -4, 0, 5 the crossings are at indexes 2 and 4. The list holds
+			// this acquisition's crossings alone, as many as the returned count.
 			int nZeroCrossingIndex = 0;
+			m_ZeroCrossingsCurrentAcq.Clear();
 			
 			if (m_CurrentAcquisition[m_nFirstValidIndexCurrentAcq] == 0) {
 				m_ZeroCrossingsCurrentAcq.Insert(nZeroCrossingIndex++, m_nFirstValidIndexCurrentAcq);
@@ -350,8 +350,8 @@ namespace RalroTra {
 		private int ProcesSavedPulses() {
 			int nPointsUsed = 0;
 			bool bReadyToUsePulses = true;
-			// Alternates between the two queues and stops when the result is full or the queue for
-			// the needed polarity is empty.
+			// Alternates between the two queues and stops when the result is full, the queue for
+			// the needed polarity is empty, or no saved pulse has set that polarity yet.
 			while (!IsResultWaveformFinished() && bReadyToUsePulses != false) {
 				switch (m_eNextNeededPolarity) {
 					case PulsePolarity.Positive:
@@ -367,6 +367,9 @@ namespace RalroTra {
 						} else {
 							bReadyToUsePulses = false;
 						}
+						break;
+					default:
+						bReadyToUsePulses = false;
 						break;
 				}
 			}

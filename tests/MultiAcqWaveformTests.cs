@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RalroTra.Tests {
@@ -42,9 +43,17 @@ namespace RalroTra.Tests {
 			loaded.LoadFromCSVFile(csv, 100);
 			Assert.Equal(expected, loaded.ResultWaveform);
 			Assert.Equal(expected.Length, loaded.ActualSize);
+			// an empty result saves no values
+			new MultiAcqWaveform(10).OutputToCSVFile(csv, 100);
+			Assert.Empty(File.ReadAllLines(csv));
 
 			waveform.Reset(100);
 			Assert.Equal(0, waveform.ActualSize);
+			// a flat acquisition has no pulses, so no polarity is waited for
+			double[] flat = Enumerable.Repeat(1.0, 100).ToArray();
+			Task<int> flatRun = Task.Run(() => waveform.ProcessAcquisition(flat, 0, flat.Length - 1));
+			Assert.True(flatRun.Wait(5000));
+			Assert.Equal(0, flatRun.Result);
 			Assert.Equal(55, waveform.ProcessAcquisition(negative, 0, negative.Length - 1));
 			Assert.Equal(mSlice(negative, 55, 109), mSlice(waveform.ResultWaveform, 0, 54));
 		}
@@ -58,6 +67,21 @@ namespace RalroTra.Tests {
 			MultiAcqWaveform waveform = new MultiAcqWaveform(50);
 			waveform.ProcessAcquisition(samples, 10, 159);
 			Assert.Equal(Enumerable.Repeat(-1.0, 50), mSlice(waveform.ResultWaveform, 0, waveform.ActualSize - 1));
+		}
+
+		[Fact]
+		public void ManyAcquisitionsInSequenceTakeNoLongerEach() {
+			double[] samples = new double[2000];
+			for (int i = 0; i < samples.Length; i++) {
+				samples[i] = (i % 20 < 10) ? 1 : -1;
+			}
+			MultiAcqWaveform waveform = new MultiAcqWaveform(100);
+			System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+			for (int i = 0; i < 2000; i++) {
+				waveform.Reset(100);
+				Assert.Equal(100, waveform.ProcessAcquisition(samples, 0, samples.Length - 1));
+			}
+			Assert.True(watch.Elapsed.TotalSeconds < 10, watch.Elapsed.ToString());
 		}
 
 		[Fact]
