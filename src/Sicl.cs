@@ -86,7 +86,12 @@ namespace RalroTra{
       long oldTimeout = Timeout;
       Timeout = 10000; // *IDN can sometimes take a while, such 3+ seconds at 54810B.
 
-      Query("*IDN?");  // Adding this statement avoids the subsequent exception thrown on X.5x.x machines.
+      try {
+        Query("*IDN?");  // Adding this statement avoids the subsequent exception thrown on X.5x.x machines.
+      } catch {
+        Timeout = oldTimeout;
+        throw;
+      }
       try {
         Timeout = 1000; // we will use a short time out because some oscope models do not recognize this newer command.
         bool readVersion = Query(":SYSTEM:DATA:VERIFY? 'FRAM:VERS'").Trim() == "1";
@@ -172,7 +177,7 @@ namespace RalroTra{
     private static extern short iopen( string addr );
 
     [DllImport( "sicl32.dll", CallingConvention = CallingConvention.Cdecl )] 
-    private static extern string igeterrstr( int errorcode );
+    private static extern IntPtr igeterrstr( int errorcode );  // the library's own text: read it, never free it
 
     [DllImport( "sicl32.dll", CallingConvention = CallingConvention.Cdecl ) ]
     private static extern unsafe short iread(short inst, [In,Out][MarshalAs(UnmanagedType.LPArray,SizeConst=2048)] byte[] output,int bufsize,short *reason, int * actual);
@@ -182,6 +187,9 @@ namespace RalroTra{
 
     [DllImport("sicl32.dll", CallingConvention = CallingConvention.Cdecl)]
     private static extern unsafe int iwrite(short inst, [In, Out][MarshalAs(UnmanagedType.LPArray)] char[] output, int datalen, short endi, int* actual);
+
+    [DllImport("sicl32.dll", CallingConvention = CallingConvention.Cdecl)]
+    private static extern unsafe int iwrite(short inst, byte[] output, int datalen, short endi, int* actual);
 
     [DllImport("sicl32.dll", CallingConvention = CallingConvention.Cdecl)]
     private static extern unsafe int ifwrite(short inst, [In, Out][MarshalAs(UnmanagedType.LPArray)] char[] output, int datalen, short endi, int* actual);

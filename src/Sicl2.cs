@@ -8,6 +8,7 @@ using System.Threading;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 
 namespace RalroTra {
     public partial class Sicl {
@@ -149,6 +150,7 @@ namespace RalroTra {
 
         if( mInst != 0 ) {
           long oldTimeout = Timeout;
+          bool oldClearAfterTimeout = mDeviceClearAfterTimeout;
           try {
             if( mFailOnIclearTimeout ) {
               Timeout = 30000;
@@ -162,9 +164,11 @@ namespace RalroTra {
             }
 
             if( mFailOnIclearTimeout ) {
+              mDeviceClearAfterTimeout = false;  // a clear that timed out is not cleared again
               HandleError(error);
             }
           } finally {
+            mDeviceClearAfterTimeout = oldClearAfterTimeout;
             if( mFailOnIclearTimeout ) {
               Timeout = oldTimeout;
             }
@@ -302,7 +306,7 @@ namespace RalroTra {
         if( delta > 800 )
           info += "   ~!!! Slow Connection Time !!!~\n";
         
-        sAddActionHistory(SiclActionType.CONNECT, "\n" + deltaStr);
+        sAddActionHistory(SiclActionType.CONNECT, info);
         return result;
       }
 
@@ -411,7 +415,7 @@ namespace RalroTra {
           case I_ERR_TIMEOUT:
             throw new Sicl.SiclIOTimeoutException("timeout after issuing command: " + mLastCmd);
           default:
-            throw new System.IO.IOException("error after sending gpib cmd: " + mLastCmd + "lasterror: " + igeterrstr(error_code));
+            throw new System.IO.IOException("error after sending gpib cmd: " + mLastCmd + "lasterror: " + Marshal.PtrToStringAnsi(igeterrstr(error_code)));
           }
         } catch( Sicl.SiclIOTimeoutException ) {
           if( mDeviceClearAfterTimeout ) {
@@ -438,7 +442,7 @@ namespace RalroTra {
               throw new Sicl.SiclIOReadEndedException("");
             }
 
-            throw new System.IO.IOException("error sending gpib cmd, actual: " + actual + ", reason: " + reason + ", lasterror: " + igeterrstr( mLastError ) );
+            throw new System.IO.IOException("error sending gpib cmd, actual: " + actual + ", reason: " + reason + ", lasterror: " + Marshal.PtrToStringAnsi(igeterrstr( mLastError )) );
 
           } else {
             value = TempByte[0];
@@ -474,7 +478,7 @@ namespace RalroTra {
 
         // avoid common - but legal - alias problem
         if( output == null ) {
-          output = new byte[size];
+          output = new byte[offset + size];
         }
 
         try {
@@ -514,7 +518,7 @@ namespace RalroTra {
 
         // avoid common - but legal - alias problem
         if( output == null ) {
-          output = new byte[size];
+          output = new byte[offset + size];
         }
 
         try {
@@ -583,8 +587,9 @@ namespace RalroTra {
       /// ReadString(sizeof(int)) will work.
       /// </summary>
       public string ReadString(int NumBytes) {
-        byte[] buffer = ReadBinary(NumBytes);
-        string rString = System.Text.Encoding.ASCII.GetString(buffer);
+        int Actual = 0;
+        byte[] buffer = ReadBinary(NumBytes, ref Actual);
+        string rString = System.Text.Encoding.ASCII.GetString(buffer, 0, Actual);
         return rString;
       }
 
@@ -592,13 +597,10 @@ namespace RalroTra {
       /// </summary>
       public unsafe void WriteBinaryFile(string path) {
         try {
-          FileStream s = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read);
-          StreamReader r = new StreamReader(s);
-          char[] Cmd = new char[s.Length];
-          r.ReadBlock(Cmd, 0, (int)s.Length);
-          mLastCmd = "<" + s.Length + " bytes binary data>";
+          byte[] Cmd = File.ReadAllBytes(path);
+          mLastCmd = "<" + Cmd.Length + " bytes binary data>";
           int Actual;
-          int error = iwrite(mInst, Cmd, (int)(s.Length), 1, &Actual);
+          int error = iwrite(mInst, Cmd, Cmd.Length, 1, &Actual);
           HandleError(error);
         } catch( System.IO.IOException ex ) {
           throw new Sicl.SiclIOException("Error Writing Binary File to " + mDevice.FormattedAddress +

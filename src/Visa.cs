@@ -5,10 +5,13 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Ivi.Visa.Interop;
 
 namespace RalroTra {
 	public class Visa {
+		private const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
+
 		public struct ExternalDeviceInfo {
 			public string IDN;
 			public string SiclAddress;
@@ -18,15 +21,20 @@ namespace RalroTra {
 
 		public static List<ExternalDeviceInfo> FindConnectedDevices() {
 			ResourceManager resourceManager = new ResourceManager();
-			// The pattern asks for every INSTR-class resource on all interfaces.
-			string[] resourceStrings = resourceManager.FindRsrc("?*INSTR");
+			// The pattern asks for every INSTR-class resource on all interfaces; VISA reports a
+			// search that finds none as an error.
+			string[] resourceStrings = new string[0];
+			try {
+				resourceStrings = resourceManager.FindRsrc("?*INSTR");
+			} catch (COMException ex) when (ex.ErrorCode == VI_ERROR_RSRC_NFOUND) {}
 			List<ExternalDeviceInfo> rval = new List<ExternalDeviceInfo>();
 
 			foreach (string resource in resourceStrings) {
+				IVisaSession hDevice = null;
 				try {
 					// Each device gets up to 10000 ms to open; any exception up to the identity
 					// read skips that device.
-					IVisaSession hDevice = resourceManager.Open(resource, AccessMode.NO_LOCK, 10000, null);
+					hDevice = resourceManager.Open(resource, AccessMode.NO_LOCK, 10000, null);
 					FormattedIO488 ioDevice = new FormattedIO488();
 					ioDevice.IO = (IMessage)hDevice;
 					ioDevice.WriteString("*IDN?", true);
@@ -37,8 +45,12 @@ namespace RalroTra {
 					info.VisaAlias = mGetVisaAlias(resourceManager, resource);
 					info.SiclAddress = ConvertVisaResourceToSicl(resource);
 					rval.Add(info);
-					hDevice.Close();
-				} catch {}
+				} catch {
+				} finally {
+					if (hDevice != null) {
+						hDevice.Close();
+					}
+				}
 			}
 			return rval;
 		}

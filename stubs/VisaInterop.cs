@@ -2,12 +2,13 @@
  * Stand-in for the VISA COM library (Ivi.Visa.Interop): only what the library calls. The
  * instruments come from the plain file that the environment setting VISA_INSTRUMENTS names, one
  * line each: VISA resource, alias, host:port of the instrument, separated by white space.
- * Sessions talk SCPI lines to that host:port.
+ * Sessions talk SCPI lines to that host:port. A search that finds nothing fails, as in VISA.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -33,6 +34,8 @@ namespace Ivi.Visa.Interop {
 	}
 
 	public class ResourceManager : IResourceManager3 {
+		private const int VI_ERROR_RSRC_NFOUND = unchecked((int)0xBFFF0011);
+
 		/// <summary>The instruments listed: resource, alias, host:port.</summary>
 		private static List<string[]> mInstruments() {
 			List<string[]> instruments = new List<string[]>();
@@ -57,14 +60,19 @@ namespace Ivi.Visa.Interop {
 			return found;
 		}
 
-		/// <summary>VISA's pattern: '?' is any one character, '*' repeats what stands before it.</summary>
+		/// <summary>VISA's pattern: '?' is any one character, '*' repeats what stands before it. A
+		/// search that finds nothing fails with the status VI_ERROR_RSRC_NFOUND.</summary>
 		public string[] FindRsrc(string pattern) {
 			StringBuilder expression = new StringBuilder("^");
 			foreach (char c in pattern) {
 				expression.Append(c == '?' ? "." : c == '*' ? "*" : Regex.Escape(c.ToString()));
 			}
 			Regex matcher = new Regex(expression.Append("$").ToString(), RegexOptions.IgnoreCase);
-			return mInstruments().FindAll(i => matcher.IsMatch(i[0])).ConvertAll(i => i[0]).ToArray();
+			string[] found = mInstruments().FindAll(i => matcher.IsMatch(i[0])).ConvertAll(i => i[0]).ToArray();
+			if (found.Length == 0) {
+				throw new COMException("No resource matches " + pattern, VI_ERROR_RSRC_NFOUND);
+			}
+			return found;
 		}
 
 		public IVisaSession Open(string resourceName, AccessMode mode, int openTimeout, string optionString) {

@@ -11,7 +11,6 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/socket.h>
 #include <unistd.h>
 
@@ -153,8 +152,8 @@ int igeterrno(void) {
   return sErrno;
 }
 
-char *igeterrstr(int error) {
-  const char *text = error == I_ERR_BADID ? "Invalid INST" : error == I_ERR_IO ? "Generic I/O error"
+/* The text is the library's own, not the caller's to free. */
+const char *igeterrstr(int error) {
+  return error == I_ERR_BADID ? "Invalid INST" : error == I_ERR_IO ? "Generic I/O error"
     : error == I_ERR_TIMEOUT ? "Timeout occurred" : "Unknown error";
-  return strdup(text);
 }

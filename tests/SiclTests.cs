@@ -132,6 +132,14 @@ namespace RalroTra.Tests {
         byte[] buffer = new byte[10];
         scope.ReadBinary(2, 5, ref actual, buffer);
         Assert.Equal("NEL3\n", System.Text.Encoding.ASCII.GetString(buffer, 2, actual));
+        // the file is closed again, and its bytes above 0x7F are sent as they are
+        using( new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None) ) { }
+        File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes(":MEASURE:LABEL \u03A9 \u00B5s"));
+        scope.WriteBinaryFile(path);
+        scope.Output(":MEASURE:LABEL?");
+        // a buffer that the read allocates holds the offset too
+        buffer = scope.ReadBinary(2, 8, ref actual, null);
+        Assert.Equal("\u03A9 \u00B5s\n", System.Text.Encoding.UTF8.GetString(buffer, 2, actual));
         scope.Output("*IDN?");
         Assert.Equal(mIdentity + "\n", scope.ReadInput());
         Assert.Equal(0, scope.Local());
@@ -154,6 +162,14 @@ namespace RalroTra.Tests {
       } finally {
         scope.Disconnect();
       }
+    }
+
+    [Fact]
+    public void AnErrorOtherThanATimeoutNamesTheSiclError() {
+      Sicl scope = mConnect(SiclDevice.ConnectionType.SCPI_SICL_LAN);
+      scope.Disconnect();
+      IOException thrown = Assert.Throws<IOException>(() => scope.Output("*CLS"));
+      Assert.Contains("lasterror: Invalid INST", thrown.Message);
     }
 
     [Fact]
