@@ -355,6 +355,7 @@ namespace RalroTra
 								CurrentMessage.Args = args;
 
 								CurrentMessage.ShowDialog();
+								CurrentMessage.Dispose();
 
 								if (CurrentMessage.DlgStatus == UserMsgDlg.EDlgStatus.redirected)
 								{
@@ -464,6 +465,7 @@ namespace RalroTra
 			// that you will get a response for, but the user will see a locally displayed
 			// information dialog saying "Loading Setup" instead of a remotely displayed one.
 
+			string callerCaption = args.Caption;	// given back before a call again, which prefixes it anew
 			string caption = s_strAppName + 
 				(((s_strAppName!=null)&&(!s_strAppName.Equals(String.Empty))&&
 				((args.Caption!=null)&&(!args.Caption.Equals(String.Empty))))?": ":"") + 
@@ -522,6 +524,7 @@ namespace RalroTra
 				{
 					if (mInvokeRequired())
 					{
+						args.Caption = callerCaption;
 					    object[] objs = { owner, args };
 						return (DialogResult)mMainDlg.Invoke(new AskDelegate(Ask), objs);
 					}
@@ -535,6 +538,7 @@ namespace RalroTra
 					CurrentMessage.Args = args;
 
 					dr = CurrentMessage.ShowDialog();
+					CurrentMessage.Dispose();
 
 					// this means a client disconnected before getting a response from message
 					// above. go back to the more general handling of Ask.  For remote messages
@@ -542,6 +546,7 @@ namespace RalroTra
 					// set by the CreateRemote... method.
 					if(CurrentMessage.DlgStatus==UserMsgDlg.EDlgStatus.redirected)
 					{
+						args.Caption = callerCaption;
 						if(RemoteSuppressSimpleMessages)
 						{
 							return Ask(owner, args);
@@ -569,7 +574,7 @@ namespace RalroTra
 
 			string logMsgHeader;
 
-			if (RemoteSuppressSimpleMessages)
+			if ((RemoteAppUtils.IsRemote)&&(RemoteSuppressSimpleMessages))
 			{
 				logMsgHeader = LOG_CODE_ASK_SUPPRRESSED;
 			}
@@ -609,6 +614,11 @@ namespace RalroTra
 				}
 				catch(FormatException)
 				{
+					if ((RemoteAppUtils.IsRemote)&&(RemoteSuppressDataInputMessages))
+					{
+						throw new UserMessageResponseErrorException("Invalid response for query.\n\nMessage = " + message +
+							"\nValid responses = a numeric value");
+					}
 					Tell("Please enter a numeric value.", "Incorrect data format", EMsgType.Error);
 				}
 			}
@@ -630,6 +640,11 @@ namespace RalroTra
 				}
 				catch(FormatException)
 				{
+					if ((RemoteAppUtils.IsRemote)&&(RemoteSuppressDataInputMessages))
+					{
+						throw new UserMessageResponseErrorException("Invalid response for query.\n\nMessage = " + message +
+							"\nValid responses = an integer");
+					}
 					Tell("Please enter an integer.", "Incorrect data format", EMsgType.Error);
 				}
 			}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Agilent.Infiniium.AppFW.Basics;
 using Agilent.Infiniium.AppFW.Remote;
@@ -197,6 +198,12 @@ namespace RalroTra.Tests
 				Assert.Throws<UserMessageResponseErrorException>(() => UserMsg.Ask("Delete?", "", MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button1));
 				UserMsg.UnregisterRemoteAutoResponse("^Overwrite");
 				Assert.Throws<UserMessageResponseErrorException>(() => UserMsg.Ask("Overwrite the file?", "", MessageBoxButtons.YesNo, MessageBoxDefaultButton.Button1));
+
+				// data that is no number can't change on a retry
+				AggregateException thrown = Assert.Throws<AggregateException>(() => Task.Run(() => UserMsg.AskForDouble("Enter the serial number", "")).Wait(5000));
+				Assert.IsType<UserMessageResponseErrorException>(thrown.InnerException);
+				thrown = Assert.Throws<AggregateException>(() => Task.Run(() => UserMsg.AskForLong("Enter the serial number", "")).Wait(5000));
+				Assert.IsType<UserMessageResponseErrorException>(thrown.InnerException);
 
 				UserMsg.PreRemoteRun();
 				Assert.Null(UserMsg.SuppressedMessages[0]);
