@@ -19,8 +19,8 @@ namespace RalroTra
         public const Int32 LOGON32_PROVIDER_DEFAULT = 0;
         WindowsImpersonationContext mImpersonationContext;
 
-        [DllImport("shellapi.dll", CharSet = CharSet.Auto)]
-        public static extern Int64 ShellExecute(Int64 hwnd, string lpOperation,
+        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+        public static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation,
    string lpFile, string lpParameters, string lpDirectory, Int32 nShowCmd);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
@@ -87,7 +87,8 @@ namespace RalroTra
         }
         void undoImpersonation()
         {
-            mImpersonationContext.Undo();
+            if (mImpersonationContext != null)
+                mImpersonationContext.Undo();
         }
     }
 }
