@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace RalroTra.Tests {
@@ -51,9 +51,11 @@ namespace RalroTra.Tests {
 			Assert.Equal(0, waveform.ActualSize);
 			// a flat acquisition has no pulses, so no polarity is waited for
 			double[] flat = Enumerable.Repeat(1.0, 100).ToArray();
-			Task<int> flatRun = Task.Run(() => waveform.ProcessAcquisition(flat, 0, flat.Length - 1));
-			Assert.True(flatRun.Wait(5000));
-			Assert.Equal(0, flatRun.Result);
+			int flatUsed = -1;
+			Thread flatRun = new Thread(() => flatUsed = waveform.ProcessAcquisition(flat, 0, flat.Length - 1)) { IsBackground = true };
+			flatRun.Start();
+			Assert.True(flatRun.Join(5000));
+			Assert.Equal(0, flatUsed);
 			Assert.Equal(55, waveform.ProcessAcquisition(negative, 0, negative.Length - 1));
 			Assert.Equal(mSlice(negative, 55, 109), mSlice(waveform.ResultWaveform, 0, 54));
 		}
