@@ -438,7 +438,7 @@ namespace RalroTra {
           error = iread(mInst, TempByte, 1, &reason, &actual);
           HandleError(error);
           if( actual != 1 ) {
-            if( reason == 2 || reason == 4 ) {
+            if( reason == I_TERM_CHR || reason == I_TERM_END ) {
               throw new Sicl.SiclIOReadEndedException("");
             }
 
@@ -497,7 +497,7 @@ namespace RalroTra {
           actual = actual_c;
 
           if( actual != actual_c ) {
-            if( reason == 2 || reason == 4 ) {
+            if( reason == I_TERM_CHR || reason == I_TERM_END ) {
               throw new Sicl.SiclIOReadEndedException("");
             }
             // if the reason is another one, we can't really say anything useful - it is
@@ -640,9 +640,7 @@ namespace RalroTra {
         Match m = re.Match(scopeErrorString);
 
         if( !m.Success ) return 0;
-        string g1 = m.Groups[1].Value;
-        int g2 = int.Parse(g1);
-        return g2;
+        return int.Parse(m.Groups[1].Value);
       }
 
       /// <summary>
@@ -853,7 +851,7 @@ namespace RalroTra {
       public string Query(string query, string traceLabel) {
         sSupressOutputLog = true;
         long savedTimeout = Timeout;
-        if( InternalSettingsMgr.I.AnalyzeTimeouts ) { Timeout = (long)(1000 * 3600); }
+        if( InternalSettingsMgr.I.AnalyzeTimeouts ) { Timeout = 1000 * 3600; }
         DateTime timeAtStartOfQuery;
         try {
           ClearQueryErrors();  // Looks like problems with async signals if this is lower.
@@ -867,11 +865,10 @@ namespace RalroTra {
         responseTimeSpan = System.DateTime.Now.Subtract(timeAtStartOfQuery);
 
         if( InternalSettingsMgr.I.AnalyzeTimeouts ) {
-          double percentage = 100.0 * ((double)savedTimeout - responseTimeSpan.TotalMilliseconds) / (double)savedTimeout;
+          double percentage = 100.0 * (savedTimeout - responseTimeSpan.TotalMilliseconds) / savedTimeout;
           string reportLine = "TimeoutReport: ";
           reportLine += ( string.IsNullOrEmpty(traceLabel) ) ? string.Empty : "Label='" + traceLabel + "' ";
-          object x = reportLine;
-          reportLine = x + "Query=" + query.TrimEnd('\n') + "|" + Convert.ToInt32(responseTimeSpan.TotalSeconds) + "|" + savedTimeout / 1000 + "|" + Convert.ToInt32(percentage);
+          reportLine += "Query=" + query.TrimEnd('\n') + "|" + Convert.ToInt32(responseTimeSpan.TotalSeconds) + "|" + savedTimeout / 1000 + "|" + Convert.ToInt32(percentage);
           UserMsg.Tell(reportLine, UserMsg.EMsgType.Event);
 
           Timeout = savedTimeout;  // I can't think of anything that depends on resetting the timeout here.
@@ -879,8 +876,7 @@ namespace RalroTra {
 
         string logInfo = query + "\r\n   <<" + str + "   Response Time: " + string.Format("{0:g} ms",responseTimeSpan.TotalMilliseconds) + "\n";
         if( responseTimeSpan.TotalMilliseconds > 0.5*Timeout ){
-          object x = logInfo;
-          logInfo = x + "   ~!!! Marginal Timeout of " + Timeout + " ms !!!~\n";
+          logInfo += "   ~!!! Marginal Timeout of " + Timeout + " ms !!!~\n";
         } else if( responseTimeSpan.TotalMilliseconds > 3000 )
           logInfo += "   ~!!! Long Action !!!~\n";
         sAddActionHistory(SiclActionType.QUERY, logInfo);
@@ -979,7 +975,7 @@ namespace RalroTra {
         sAddActionHistory(SiclActionType.CMD, cmd);
         if( InternalSettingsMgr.I.NoScope ) return;
         long savedTimeout = Timeout;
-        if( !isQuery && InternalSettingsMgr.I.AnalyzeTimeouts ) { Timeout = (long)(1000 * 3600); }
+        if( !isQuery && InternalSettingsMgr.I.AnalyzeTimeouts ) { Timeout = 1000 * 3600; }
         switch( mDevice.ConnectionMethod ) {
         case SiclDevice.ConnectionType.SCPI_SICL_LAN:
           mOutputSicl(cmd);
@@ -993,12 +989,11 @@ namespace RalroTra {
         if( !isQuery && InternalSettingsMgr.I.AnalyzeTimeouts ) {
           System.TimeSpan responseTimeSpan;
           responseTimeSpan = System.DateTime.Now.Subtract(timeAtStartOfOutput);
-          double percentage = 100.0 * ((double)savedTimeout - responseTimeSpan.TotalMilliseconds) / (double)savedTimeout;
+          double percentage = 100.0 * (savedTimeout - responseTimeSpan.TotalMilliseconds) / savedTimeout;
 
           string reportLine = "TimeoutReport: ";
           reportLine += ( string.IsNullOrEmpty(traceLabel) ) ? string.Empty : "Label='" + traceLabel + "' ";
-          object x = reportLine;
-          reportLine = x + "Output=" + cmd.TrimEnd('\n') + "|" + Convert.ToInt32(responseTimeSpan.TotalSeconds) + "|" + savedTimeout / 1000 + "|" + Convert.ToInt32(percentage);
+          reportLine += "Output=" + cmd.TrimEnd('\n') + "|" + Convert.ToInt32(responseTimeSpan.TotalSeconds) + "|" + savedTimeout / 1000 + "|" + Convert.ToInt32(percentage);
           UserMsg.Tell(reportLine, UserMsg.EMsgType.Event);
 
           Timeout = savedTimeout;  // I can't think of anything that depends on resetting the timeout here.
