@@ -146,8 +146,7 @@ namespace RalroTra {
 			using (StreamWriter stmTXTPeriod = new StreamWriter(Path.ChangeExtension(filename, "txt"))) {
 				bool skipFirstPoint = true;
 				double dPrevious = 0;
-				foreach(double d in m_ResultWaveform) {
-					double current = (double)d;
+				foreach(double current in m_ResultWaveform) {
 					if (nIndex >= ActualSize) {
 						break;
 					}
@@ -352,7 +351,7 @@ namespace RalroTra {
 			bool bReadyToUsePulses = true;
 			// Alternates between the two queues and stops when the result is full, the queue for
 			// the needed polarity is empty, or no saved pulse has set that polarity yet.
-			while (!IsResultWaveformFinished() && bReadyToUsePulses != false) {
+			while (!IsResultWaveformFinished() && bReadyToUsePulses) {
 				switch (m_eNextNeededPolarity) {
 					case PulsePolarity.Positive:
 						if (m_PositivePulses.Count > 0) {
@@ -380,7 +379,7 @@ namespace RalroTra {
 			// Copying stops at the end of the buffer even in the middle of a pulse, but the
 			// returned count is always the whole pulse length.
 			for (int i = p.StartingIndex; i <= p.EndingIndex && m_nCurrentResultIndex < m_ResultWaveform.Length; i++) {
-				m_ResultWaveform[m_nCurrentResultIndex++] = (double)p.Acquisition[i];
+				m_ResultWaveform[m_nCurrentResultIndex++] = p.Acquisition[i];
 			}
 
 			switch (p.Polarity) {
@@ -458,8 +457,7 @@ namespace RalroTra {
 				}
 
 				// look for commas
-				string tempVar = (string)this.mFirstLines.Peek();
-				string[] sArr = tempVar.Split(new Char[] {','});
+				string[] sArr = ((string)this.mFirstLines.Peek()).Split(new Char[] {','});
 				// Comma mode is decided from the first data line only and applies to every later
 				// line.
 				mHasCommas = (sArr.Length > 1);
