@@ -530,8 +530,8 @@ namespace RalroTra
 					}
 
 					//we need to modify the URL before the user sees it
-					string sRelativeUrl2 = Utils.MakePathRelativeToHelpDir(args.Url);
-					args.Url = Utils.MakeHelpDirUrl(sInstallDirectory, sRelativeUrl2, true);
+					string sRelativeUrl = Utils.MakePathRelativeToHelpDir(args.Url);
+					args.Url = Utils.MakeHelpDirUrl(sInstallDirectory, sRelativeUrl, true);
 
 					CurrentMessage=new UserMsgDlg() ;
 					CurrentMessage.Owner=owner;
@@ -1111,8 +1111,8 @@ namespace RalroTra
 			private double mSum;
 			private double mSumSq;
 
-			public double Mean { get { return mSum/(double)mCount; } }
-			public double STD { get { return Math.Sqrt(((double)mCount * mSumSq - Math.Pow(mSum,2))/((double)mCount*(mCount-1))); } }
+			public double Mean { get { return mSum/mCount; } }
+			public double STD { get { return Math.Sqrt((mCount * mSumSq - Math.Pow(mSum,2))/((double)mCount*(mCount-1))); } }
 
 			public void AddValue(double value)
 			{
@@ -1128,8 +1128,8 @@ namespace RalroTra
 		{
 			int index = logEntry.ToLower().IndexOf(" label='")+" label='".Length;
 			string bracketedLabel = logEntry.Substring(index, logEntry.Length-index);
-			int index2 = bracketedLabel.IndexOf("'");
-			bracketedLabel = bracketedLabel.Substring(0, index2);
+			int closingQuoteIndex = bracketedLabel.IndexOf("'");
+			bracketedLabel = bracketedLabel.Substring(0, closingQuoteIndex);
 
 			return bracketedLabel;
 		}
